@@ -109,7 +109,7 @@ namespace GatewayProductionTest;
 
                     if (string.IsNullOrWhiteSpace(_currentUbootProductIdentifier))
                     {
-                        var before = await SendUbootAndReadAsync("md 0x9fff0908 4", TimeSpan.FromSeconds(10)).ConfigureAwait(true);
+                        var before = await UbootCommandAsync("md 0x9fff0908 4", TimeSpan.FromSeconds(10), operationToken).ConfigureAwait(true);
                         _currentUbootProductIdentifier = ExtractProductIdentifier(model, ExtractUbootMdData(before ?? string.Empty) ?? string.Empty);
                         if (string.IsNullOrWhiteSpace(_currentUbootProductIdentifier))
                         {
@@ -119,8 +119,8 @@ namespace GatewayProductionTest;
                         Trace($"固件烧录前产品号回读：{_currentUbootProductIdentifier}");
                     }
 
-                    if (await SendUbootAndReadAsync($"setenv ipaddr {deviceIp}", TimeSpan.FromSeconds(10)).ConfigureAwait(true) == null
-                        || await SendUbootAndReadAsync($"setenv serverip {serverIp}", TimeSpan.FromSeconds(10)).ConfigureAwait(true) == null)
+                    if (await UbootCommandAsync($"setenv ipaddr {deviceIp}", TimeSpan.FromSeconds(10), operationToken).ConfigureAwait(true) == null
+                        || await UbootCommandAsync($"setenv serverip {serverIp}", TimeSpan.FromSeconds(10), operationToken).ConfigureAwait(true) == null)
                     {
                         Fail(0);
                         return false;
@@ -129,7 +129,7 @@ namespace GatewayProductionTest;
                     if (!alreadyInUboot) Step(0, true, $"dr_boot>；{deviceIp} -> {serverIp}");
                     Step(1, null, "正在从 TFTP 下载固件");
                     string downloadCommand = $"tftpboot 0x81000000 {firmware}";
-                    var download = await SendUbootAndReadAsync(downloadCommand, TimeSpan.FromMinutes(6)).ConfigureAwait(true);
+                    var download = await UbootCommandAsync(downloadCommand, TimeSpan.FromMinutes(6), operationToken).ConfigureAwait(true);
                     var bytesMatch = download == null ? Match.Empty : Regex.Match(download, @"Bytes transferred\s*[:=]\s*(?<bytes>\d+)", RegexOptions.IgnoreCase);
                     if (!bytesMatch.Success
                         || !long.TryParse(bytesMatch.Groups["bytes"].Value, out long downloadedBytes)
@@ -159,13 +159,13 @@ namespace GatewayProductionTest;
                     Step(1, true, $"下载完成：{downloadedBytes:N0} 字节");
 
                     Step(2, null, "正在擦除并写入固件区，禁止断电");
-                    var erase = await SendUbootAndReadAsync("erase 0x9f040000 +$filesize", TimeSpan.FromMinutes(1)).ConfigureAwait(true);
+                    var erase = await UbootCommandAsync("erase 0x9f040000 +$filesize", TimeSpan.FromMinutes(1), operationToken).ConfigureAwait(true);
                     if (erase == null || !Regex.IsMatch(erase, @"(Erased sectors\s*:\s*\d+|\b[Dd]one\b)", RegexOptions.IgnoreCase))
                     {
                         Fail(2);
                         return false;
                     }
-                    var write = await SendUbootAndReadAsync("cp.b 0x81000000 0x9f040000 $filesize", TimeSpan.FromMinutes(2)).ConfigureAwait(true);
+                    var write = await UbootCommandAsync("cp.b 0x81000000 0x9f040000 $filesize", TimeSpan.FromMinutes(2), operationToken).ConfigureAwait(true);
                     if (write == null || !Regex.IsMatch(write, "\\bdone\\b", RegexOptions.IgnoreCase))
                     {
                         Fail(2);
@@ -216,6 +216,24 @@ namespace GatewayProductionTest;
                 StartButton.IsEnabled = !integratedHardwareFlow;
                 StopButton.IsEnabled = integratedHardwareFlow;
                 StatusBarText.Text = $"{model} 烧录日志 · {logPath}";
+            }
+
+            void Step(int index, bool? passed, string? value = null)
+            {
+                if (passed is null)
+                {
+                    TestItems[index].SetRunning();
+                }
+                else if (passed.Value)
+                {
+                    TestItems[index].SetPassed(value ?? string.Empty);
+                    TestProgress.Value = index + 1;
+                    ProgressText.Text = $"{index + 1} / {TestItems.Count}";
+                }
+                else
+                {
+                    TestItems[index].SetFailed(value ?? "检测失败");
+                }
             }
 
             void Fail(int step, string? reason = null)

@@ -208,6 +208,20 @@ public partial class MainWindow : Window
         return match.Value.ToLowerInvariant();
     }
 
+    private static bool IsValidDeviceId(string model, string value)
+    {
+        var pattern = model switch
+        {
+            "LPS8N" => "^ps8[ln][a-zA-Z][0-9]{6}$",
+            "LPS8NP" => "^lps8np[a-zA-Z][0-9]{6}$",
+            "DLOS8N" => "^os8[a-zA-Z]{2}[0-9]{6}$",
+            "DLOS8NR" => "^(dlos8nr|os8r)[a-zA-Z]*[0-9]{6}$",
+            "LG308N" => "^308n[a-zA-Z][0-9]{6}$",
+            _ => null
+        };
+        return pattern is not null && Regex.IsMatch(value, pattern, RegexOptions.IgnoreCase);
+    }
+
     private static bool IsLocalIpv4Address(string address)
     {
         return NetworkInterface.GetAllNetworkInterfaces()

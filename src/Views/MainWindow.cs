@@ -317,6 +317,21 @@ namespace GatewayProductionTest
             return false;
         }
 
+        private async Task<string?> WaitForAnyAsync(TimeSpan timeout, params Regex[] patterns)
+        {
+            var deadline = DateTime.UtcNow + timeout;
+            while (DateTime.UtcNow < deadline)
+            {
+                await Task.Delay(100);
+                string captured;
+                lock (_captureSync) captured = _recentRawSerial.ToString();
+                var matched = patterns.FirstOrDefault(pattern => pattern.IsMatch(captured));
+                if (matched != null) return matched.ToString();
+            }
+
+            return null;
+        }
+
         private async Task<bool> WaitForRebootEvidenceAsync(TimeSpan timeout, CancellationToken cancellationToken)
         {
             if (_serialPort?.IsOpen != true) return false;

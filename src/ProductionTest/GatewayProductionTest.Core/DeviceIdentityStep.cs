@@ -55,7 +55,7 @@ public sealed class OpenWrtIdentityStep : ITestStep
         fields["EUI"] = (wifi![..6] + "ffff" + wifi[6..]).ToLowerInvariant();
         fields["LOCAL_KEY"] = localKey!.ToLowerInvariant();
         if (includeEth1) fields["ETH1_MAC"] = FormatMac(eth1!);
-        return new TestStepResult(true, "mtd6 身份字段完整", fields: fields);
+        return new TestStepResult(true, "mtd6 身份字段完整", Fields: fields);
     }
 
     internal static bool IsMeaningful(string? value, int length) => value is not null && Regex.IsMatch(value, $"^[0-9a-fA-F]{{{length}}}$") &&

@@ -37,7 +37,7 @@ public sealed class ShellTestStep : ITestStep
             if (result.Success)
             {
                 await RunCleanupAsync(context, cancellationToken);
-                return new TestStepResult(true, _successBasis, fields: _fieldsExtractor?.Invoke(output));
+                return new TestStepResult(true, _successBasis, Fields: _fieldsExtractor?.Invoke(output));
             }
             lastError = result.Error ?? (result.Success ? "未匹配到预期输出" : "命令执行失败");
             context.Log($"{Name} 第 {attempt}/{_retryCount} 次未通过：{lastError}");

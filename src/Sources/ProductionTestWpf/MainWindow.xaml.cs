@@ -207,8 +207,8 @@ namespace GatewayProductionTest
                         TestItems[0].SetPassed($"{model} 产品型号已完整回读确认");
                         TestProgress.Value = 1;
                         ProgressText.Text = $"1 / {TestItems.Count}";
-                        await RunFirmwareFlashAsync(model, preserveIdentityStatus: true,
-                            resetUbootAfterSuccess: true, promptBeforeReset: false);
+                        await FlashFirmwareAsync(model, integratedHardwareFlow: false,
+                            skipConfirmation: true, alreadyInUboot: true);
                         return;
                     }
 
@@ -247,7 +247,7 @@ namespace GatewayProductionTest
                     {
                         return;
                     }
-                    await RunFirmwareFlashAsync(model);
+                    await FlashFirmwareAsync(model, integratedHardwareFlow: false, skipConfirmation: false);
                 }
                 finally
                 {

@@ -124,7 +124,7 @@ public partial class MainWindow : Window
             UpdateDeviceSummary(sid);
             SidNumberBox.Text = (number + 1).ToString("D6");
             NextSidText.Text = (number + 1).ToString("D6");
-            TrySaveSidConfiguration(saveToCertificateDirectory: false);
+            TrySaveSidConfiguration(showMessage: false);
             if (showSuccessDialog)
             {
                 MessageBox.Show(
@@ -223,7 +223,7 @@ public partial class MainWindow : Window
         string model)
     {
         var m = Regex.Match(deviceSerial, @"(?<number>\d{6})$", RegexOptions.IgnoreCase);
-        if (!m.Success || !TrySaveSidConfiguration(saveToCertificateDirectory: false))
+        if (!m.Success || !TrySaveSidConfiguration(showMessage: false))
         {
             return false;
         }

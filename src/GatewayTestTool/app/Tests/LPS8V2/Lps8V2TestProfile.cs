@@ -87,7 +87,7 @@ public sealed class Lps8V2TestProfile : IProductTestProfile
             "检查 SIM READY",
             SimStatusCommand,
             "SIM_STATUS=READY", TimeSpan.FromSeconds(16),
-            dependencyStepName: "4G 模块"),
+            requiresStepPassed: "4G 模块"),
         new Lps8V2WifiStep(),
         new ShellTestStep(
             "SX1302",
@@ -107,7 +107,7 @@ public sealed class Lps8V2TestProfile : IProductTestProfile
             "检测设备按键",
             ResetButtonCommand,
             "3次机会内检测到 RST_GPIO=lo", TimeSpan.FromSeconds(10),
-            operatorGuide: "请按住设备右侧复位键；本次最多检测3次。"),
+            promptBefore: "请按住设备右侧复位键；本次最多检测3次。"),
         new ShellTestStep("Internet", "检查外网连通性", InternetCommand, "fping 8.8.8.8 成功", TimeSpan.FromSeconds(8))
     ];
 }

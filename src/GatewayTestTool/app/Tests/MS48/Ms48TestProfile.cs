@@ -58,7 +58,7 @@ public sealed class Ms48TestProfile : IProductTestProfile
             "pkill -f quectel-CM 2>/dev/null || true; rm -f /tmp/4gtest; (quectel-CM > /tmp/4gtest 2>&1 &); for i in 1 2 3 4 5 6 7 8 9 10 11 12 13 14 15; do grep -q 'SIM_READY' /tmp/4gtest 2>/dev/null && break; sleep 1; done; echo SIM_LOG_TAIL; tail -n 5 /tmp/4gtest 2>/dev/null; grep -q 'SIM_READY' /tmp/4gtest 2>/dev/null; rc=$?; pkill -f quectel-CM 2>/dev/null || true; exit $rc",
             "4gtest 输出 SIM_READY",
             TimeSpan.FromSeconds(20),
-            dependencyStepName: "4G 模块"),
+            requiresStepPassed: "4G 模块"),
         new LedConfirmStep(
             "LED",
             "点亮 MS48 四路可控 LED 并人工确认",
@@ -73,8 +73,8 @@ public sealed class Ms48TestProfile : IProductTestProfile
             "rm -f /tmp/ms48-serial-test.sh; wget -q -T 15 -O /tmp/ms48-serial-test.sh http://203.0.113.10/sid-files/ms48-serial-test.sh && chmod +x /tmp/ms48-serial-test.sh && /tmp/ms48-serial-test.sh",
             "两个方向均返回 PASS",
             TimeSpan.FromSeconds(60),
-            operatorGuideOnSuccess: "ttyS2(RS232) -> ttyS1(RS485): PASS"),
-        new ShellTestStep("按键", "检测复位按键 RST_GPIO", "for retry in 1 2 3; do state=$(cat /sys/kernel/debug/gpio 2>/dev/null | grep rst | awk '{print $6}'); echo ATTEMPT=$retry RST_GPIO=${state:-unknown}; test \"$state\" = lo && exit 0; sleep 2; done; exit 1", "3次机会内检测到 RST_GPIO=lo", TimeSpan.FromSeconds(10), operatorGuide: "请按下 MS48 复位/按键，本次最多检测3次。"),
+            expectedOutput: "ttyS2(RS232) -> ttyS1(RS485): PASS"),
+        new ShellTestStep("按键", "检测复位按键 RST_GPIO", "for retry in 1 2 3; do state=$(cat /sys/kernel/debug/gpio 2>/dev/null | grep rst | awk '{print $6}'); echo ATTEMPT=$retry RST_GPIO=${state:-unknown}; test \"$state\" = lo && exit 0; sleep 2; done; exit 1", "3次机会内检测到 RST_GPIO=lo", TimeSpan.FromSeconds(10), promptBefore: "请按下 MS48 复位/按键，本次最多检测3次。"),
         new ShellTestStep("LoRa", "检查 velteviofwd 与最近 rxpk", "state=$(systemctl is-active velteviofwd 2>&1); echo VELTEVIOFWD_STATE=$state; test \"$state\" = active || exit 1; journalctl -u velteviofwd --since '-60 seconds' --no-pager 2>&1 | grep -m1 rxpk", "velteviofwd=active 且最近 60 秒存在 rxpk", TimeSpan.FromSeconds(20), retryCount: 2),
         new ShellTestStep("Internet", "检查生产网络连通性", "command -v fping; fping -c 1 -t 1500 8.8.8.8 2>&1", "fping 8.8.8.8 成功", TimeSpan.FromSeconds(8))
     ];

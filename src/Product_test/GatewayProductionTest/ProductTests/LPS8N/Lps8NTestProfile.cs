@@ -1,7 +1,5 @@
 using System.Text;
 using System.Text.RegularExpressions;
-using GatewayProductionTest.Models;
-using GatewayProductionTest.Services.Testing;
 
 namespace GatewayProductionTest.ProductTests.LPS8N;
 

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace GatewayProductionTest;
+
+public partial class App : Application
+{
+}
