@@ -280,7 +280,7 @@ public partial class MainWindow : Window
             ["LPS8NP"] = new("6c707338", "6c707338",
                 raw => new("6c707338", "6e70" + Mid(raw, 7, 2) + Mid(raw, 10, 2),
                     Mid(raw, 12, 6) + Mid(raw, 19, 2), Mid(raw, 21, 6) + Mid(raw, 28, 2))),
-            ["DLOS8NR"] = new("646c6f73", "6c707338",
+            ["DLOS8NR"] = new("646c6f73", "646c6f73",
                 raw => new("646c6f73", "386e72" + Mid(raw, 7, 2), Mid(raw, 10, 8), Mid(raw, 19, 8))),
         };
 }

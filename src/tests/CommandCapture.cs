@@ -25,7 +25,8 @@ public sealed class CommandCapture
         if (_output.Length > 256_000)
             _output.Remove(0, _output.Length - 200_000);
         var text = _output.ToString();
-        if (text.Contains(_marker, StringComparison.Ordinal))
+        int at = text.IndexOf(_marker, StringComparison.Ordinal);
+        if (at >= 0 && text.IndexOf('\n', at) >= 0)
             Completion.TrySetResult(text);
     }
 }

@@ -45,6 +45,17 @@ public class ProductTestTests
         Assert.Contains("4G 模块", standard);
         Assert.Contains("SIM 卡", standard);
         Assert.Equal(standard.Except(["4G 模块", "SIM 卡"]), profile.GetHardwareSteps("非4G版本").Select(s => s.Name));
+        foreach (var steps in ProductTestRegistry.Runnable.Select(p => p.GetHardwareSteps("非4G版本")))
+            Assert.All(steps, s => Assert.True(s.RequiresStepPassed is null || steps.Any(r => r.Name == s.RequiresStepPassed), s.Name));
+    }
+
+    [Fact]
+    public async Task LoRaStepIsNotPassedByTheEchoOfItsOwnCommandButByARealRxpkLine()
+    {
+        var step = ProductTestRegistry.Get("LPS8N").HardwareSteps.Single(s => s.Name == "LoRa");
+        Assert.False((await step.ExecuteAsync(new FakeGateway { Shell = FakeGateway.Ok }, default)).Passed);
+        var rxpk = new FakeGateway { Shell = c => FakeGateway.Ok(c + "\nfwd[42]: {\"rxpk\":[{\"freq\":868.1}]}") };
+        Assert.True((await step.ExecuteAsync(rxpk, default)).Passed);
     }
 
     [Theory]

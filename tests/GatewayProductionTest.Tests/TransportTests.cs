@@ -62,7 +62,9 @@ public class TransportTests
         var capture = new CommandCapture("__GPT_DONE_1__");
         capture.Feed("output\n__GPT_DO");
         Assert.False(capture.Completion.Task.IsCompleted);
-        capture.Feed("NE_1__:0\n");
+        capture.Feed("NE_1__");
+        Assert.False(capture.Completion.Task.IsCompleted);
+        capture.Feed(":0\n");
         capture.Feed("late noise");
         Assert.Equal("output\n__GPT_DONE_1__:0\n", await capture.Completion.Task);
         Assert.Equal("output\n__GPT_DONE_1__:0\n", capture.Output);

@@ -34,7 +34,7 @@ public sealed class Lps8NTestProfile : IProductTestProfile
 internal sealed class Lps8NLoRaStep(string liveCommand) : ITestStep
 {
     private const string RxpkMarker = "\"rxpk\":[";
-    private const string ExistingCommand = "logread | grep -F '\"rxpk\":[' | tail -n 1";
+    private const string ExistingCommand = "logread | grep '\"rxpk\":\\[' | tail -n 1";
     public string Name => "LoRa";
     public string Description => "当前日志或实时监听期间出现真实 rxpk 即通过";
     public string? RequiresStepPassed => null;
