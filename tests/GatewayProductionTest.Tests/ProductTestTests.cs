@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using GatewayProductionTest.ProductTests;
 
 namespace GatewayProductionTest.Tests;
@@ -56,6 +57,24 @@ public class ProductTestTests
         Assert.False((await step.ExecuteAsync(new FakeGateway { Shell = FakeGateway.Ok }, default)).Passed);
         var rxpk = new FakeGateway { Shell = c => FakeGateway.Ok(c + "\nfwd[42]: {\"rxpk\":[{\"freq\":868.1}]}") };
         Assert.True((await step.ExecuteAsync(rxpk, default)).Passed);
+    }
+
+    [ShellFact]
+    public async Task Lps8V2CellularStepFailsWhenTheUsbListHoldsNoSupportedModule()
+    {
+        var step = ProductTestRegistry.Get("LPS8V2").HardwareSteps.Single(s => s.Name == "4G 模块");
+        Assert.False((await step.ExecuteAsync(Device("P:  Vendor=1d6b ProdID=0002 Rev=05.04"), default)).Passed);
+        Assert.True((await step.ExecuteAsync(Device("P:  Vendor=2c7c ProdID=0125 Rev=03.18"), default)).Passed);
+
+        static FakeGateway Device(string usbDevices) => new() { Shell = command => Sh($"cat() {{ echo '{usbDevices}'; }}; {command}") };
+    }
+
+    private static ShellCommandResult Sh(string script)
+    {
+        using var shell = Process.Start(new ProcessStartInfo("sh", ["-c", script]) { RedirectStandardOutput = true })!;
+        var output = shell.StandardOutput.ReadToEnd();
+        shell.WaitForExit();
+        return new(shell.ExitCode == 0, shell.ExitCode, output, $"退出码 {shell.ExitCode}");
     }
 
     [Theory]
@@ -125,5 +144,14 @@ public class ProductTestTests
         {
             ProductTestOptions.WifiSsids = saved;
         }
+    }
+}
+
+/// <summary>A fact that runs a gateway's own shell command through this machine's POSIX sh.</summary>
+public sealed class ShellFactAttribute : FactAttribute
+{
+    public ShellFactAttribute()
+    {
+        if (OperatingSystem.IsWindows()) Skip = "needs a POSIX sh";
     }
 }

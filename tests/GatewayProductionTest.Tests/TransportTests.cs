@@ -43,6 +43,19 @@ public class TransportTests
         File.Delete(file);
     }
 
+    [Fact]
+    public async Task TftpServerGivesUpWithATimeoutWhenTheGatewayStopsAcknowledging()
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllBytes(file, new byte[100]);
+        using var server = new BuiltInTftpServer(IPAddress.Loopback, file, "firmware.bin");
+        var serving = server.ServeOneAsync(CancellationToken.None, _ => { });
+        using var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        await client.SendAsync(Request("firmware.bin"), new IPEndPoint(IPAddress.Loopback, 69));
+        await Assert.ThrowsAsync<TimeoutException>(() => serving);
+        File.Delete(file);
+    }
+
     private static byte[] Request(string name, params string[] options) =>
         [0, 1, .. Encoding.ASCII.GetBytes(string.Join('\0', [name, "octet", .. options]) + "\0")];
 

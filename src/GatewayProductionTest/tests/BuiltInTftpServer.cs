@@ -130,7 +130,7 @@ public sealed class BuiltInTftpServer : IDisposable
                         throw new IOException("TFTP 客户端返回错误：" + Encoding.ASCII.GetString(received.Buffer, 4, received.Buffer.Length - 4).TrimEnd('\0'));
                 }
             }
-            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && attempt < attempts)
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
             {
                 continue;
             }

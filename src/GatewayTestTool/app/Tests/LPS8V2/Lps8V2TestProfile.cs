@@ -20,7 +20,7 @@ public sealed class Lps8V2TestProfile : IProductTestProfile
         "echo USB_SERIAL_DEVICE=${usb_serial:-NOT_FOUND}; test -n \"$usb_serial\"";
     private const string CellularModuleCommand =
         "cat /sys/kernel/debug/usb/devices | " +
-        "grep -E 'Vendor=(1e0e ProdID=9011|2c7c ProdID=(0121|0125|0901|6002|6007))' | head -n 1";
+        "grep -E 'Vendor=(1e0e ProdID=9011|2c7c ProdID=(0121|0125|0901|6002|6007))' | head -n 1 | grep .";
     private const string SimStatusCommand =
         "usb=$(cat /sys/kernel/debug/usb/devices); " +
         "case \"$usb\" in " +
