@@ -73,10 +73,10 @@ public sealed class Lg308NTestProfile : IProductTestProfile
         new ShellTestStep(
             "4G 模块",
             "检查 EC25/EC21 蜂窝模块",
-            "cell_line=$(for d in /sys/bus/usb/devices/*; do test -r \"$d/idVendor\" || continue; v=$(cat \"$d/idVendor\"); case \"$v\" in 2c7c|1e0e) p=$(cat \"$d/idProduct\" 2>/dev/null); echo \"$v:$p\"; break;; esac; done); echo CELLULAR_DEVICE=${cell_line:-NOT_FOUND}; test -n \"$cell_line\"",
+            CellularCommand,
             "lsusb 识别到 2c7c 模块", TimeSpan.FromSeconds(8)),
         new LPS8N.Lps8NSimStep(SimRefreshCommand, SimReadCommand),
-        new LPS8N.Lps8NLoRaStep("pid=$(pidof fwd | awk '{print $1}'); echo FWD_PID=${pid:-NONE}; if test -n \"$pid\"; then logread -f -e \"fwd\\[$pid\\].*rxpk\"; else echo FWD_NOT_RUNNING; fi"),
+        new LPS8N.Lps8NLoRaStep(LoRaCommand),
         new LPS8N.Lps8NLedStep(
         [
             "ps | grep iot_keep | grep -v grep | awk '{print $1}' | xargs -r kill -s 9",
@@ -91,13 +91,13 @@ public sealed class Lg308NTestProfile : IProductTestProfile
         new ShellTestStep(
             "USB 转串口",
             "检查 CP210x、CH340/CH341 或 FT232 USB 串口模块",
-            "usb_serial=; for i in 1 2 3; do usb_serial=$(lsusb | grep -Ei 'CP210|CH340|CH341|FT232|FTDI|QinHeng|HL-340' | head -n 1); test -n \"$usb_serial\" && break; sleep 1; done; echo USB_SERIAL_DEVICE=${usb_serial:-NOT_FOUND}; test -n \"$usb_serial\"",
+            UsbCommand,
             "lsusb 匹配到支持的 USB 转串口设备", TimeSpan.FromSeconds(8)),
         new LPS8N.Lps8NButtonStep(),
         new ShellTestStep(
             "外网连通性",
             "检查生产网络连通性",
-            "out=$(fping www.163.com 2>&1); echo \"$out\"; printf '%s\\n' \"$out\" | grep -q alive",
+            InternetCommand,
             "fping www.163.com 返回 alive",
             timeout: TimeSpan.FromSeconds(15)),
         new LPS8N.Lps8NWifiStep(WifiCommand, 20),

@@ -91,12 +91,12 @@ public sealed class Lps8NpTestProfile : IProductTestProfile
         new ShellTestStep(
             "USB 转串口",
             "检查 CP210x、CH340/CH341 或 FT232 USB 串口模块",
-            "usb_serial=$(lsusb | grep -Ei '10c4:ea60|1a86:(7523|5523)|CP210|QinHeng|HL-340|CH340|CH341|FT232' | head -n 1); echo USB_SERIAL_DEVICE=${usb_serial:-NOT_FOUND}; test -n \"$usb_serial\"",
+            UsbCommand,
             "lsusb 匹配到支持的 USB 转串口设备", TimeSpan.FromSeconds(8)),
         new ShellTestStep(
             "4G 模块",
             "检查 EC25/EC21 蜂窝模块",
-            "cell_line=$(for d in /sys/bus/usb/devices/*; do test -r \"$d/idVendor\" || continue; v=$(cat \"$d/idVendor\"); case \"$v\" in 2c7c|1e0e) p=$(cat \"$d/idProduct\" 2>/dev/null); echo \"$v:$p\"; break;; esac; done); echo CELLULAR_DEVICE=${cell_line:-NOT_FOUND}; test -n \"$cell_line\"",
+            CellularCommand,
             "lsusb 识别到 2c7c 模块", TimeSpan.FromSeconds(8)),
         new LPS8N.Lps8NSimStep(
             "rm -f /tmp/cell/CPIN; /usr/local/veltevio/cell/getinfo.sh dynamic >/dev/null 2>&1; for i in 1 2 3 4 5 6 7 8 9 10; do test -s /tmp/cell/CPIN && break; sleep 1; done; test -s /tmp/cell/CPIN",
@@ -104,7 +104,7 @@ public sealed class Lps8NpTestProfile : IProductTestProfile
         new ShellTestStep(
             "LoRa",
             "等待默认 fwd 进程实时收到新的 LoRa 包",
-            "pid=$(pidof fwd | awk '{print $1}'); echo FWD_PID=${pid:-NONE}; if test -n \"$pid\"; then logread -f -e \"fwd\\[$pid\\].*rxpk\"; else echo FWD_NOT_RUNNING; fi",
+            LoRaCommand,
             "本次测试期间捕获到新的 rxpk JSON 接收包",
             timeout: TimeSpan.FromSeconds(35), expectedOutput: "\"rxpk\":["),
         new LPS8N.Lps8NLedStep(
@@ -118,7 +118,7 @@ public sealed class Lps8NpTestProfile : IProductTestProfile
         new ShellTestStep(
             "外网连通性",
             "检查生产网络连通性",
-            "out=$(fping www.163.com 2>&1); echo \"$out\"; printf '%s\\n' \"$out\" | grep -q alive",
+            InternetCommand,
             "fping www.163.com 返回 alive",
             timeout: TimeSpan.FromSeconds(15)),
         new LPS8N.Lps8NWifiStep(WifiCommand, 20),

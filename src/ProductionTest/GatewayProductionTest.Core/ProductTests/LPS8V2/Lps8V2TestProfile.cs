@@ -64,20 +64,13 @@ public sealed class Lps8V2TestProfile : IProductTestProfile
         new ShellTestStep(
             "eMMC 健康",
             "检查寿命估算与预警状态",
-            "mmc extcsd read /dev/mmcblk2 2>/dev/null | awk -F': ' " +
-            "'/LIFE_TIME_EST_TYP_A/{a=$2}/LIFE_TIME_EST_TYP_B/{b=$2}/PRE_EOL_INFO/{c=$2}" +
-            "END{ok=(a~/^0x0[1-9A]$/ && b~/^0x0[1-9A]$/ && c==\"0x01\"); " +
-            "print \"LIFE_A=\" a \" LIFE_B=\" b \" PRE_EOL=\" c; " +
-            "print \"EMMC_RAW_RESULT=\" (ok?\"PASS\":\"FAIL\")}'",
+            EmmcExemptCommand,
             "eMMC 当前豁免，仅记录真实状态",
             TimeSpan.FromSeconds(12)),
         new ShellTestStep(
             "以太网接口",
             "检查网卡与 SID MAC",
-            "eth=$(cat /sys/class/net/eth0/address); wlan=$(cat /sys/class/net/wlan0/address); " +
-            "sid1=$(veltevio-sid | awk -F'= ' '/MAC1 =/{print $2}'); sid2=$(veltevio-sid | awk -F'= ' '/MAC2 =/{print $2}'); " +
-            "echo ETH0_MAC=$eth; echo SID_MAC1=$sid1; echo WLAN0_MAC=$wlan; echo SID_MAC2=$sid2; " +
-            "test \"$eth\" = \"$sid1\" && test \"$wlan\" = \"$sid2\"",
+            NetworkMacCommand,
             "eth0=SID MAC1 且 wlan0=SID MAC2",
             TimeSpan.FromSeconds(8)),
         new ShellTestStep("USB 转串口", "检查 CP210x、CH340/CH341 或 FT232 USB 串口模块", UsbCommand, "lsusb 匹配到支持的 USB 转串口设备", TimeSpan.FromSeconds(8)),
