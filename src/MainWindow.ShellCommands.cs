@@ -20,7 +20,6 @@ namespace GatewayProductionTest
     public partial class MainWindow : Window
     {
         // ========= 键盘输入处理 =========
-        // v4.16.1：修复“键盘按键发送”功能只显示不转发。
         // PreviewKeyDown 负责快捷键和组合键，TextInput 负责普通字符；避免两者重复发送。
         private void CommandBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
@@ -269,14 +268,14 @@ namespace GatewayProductionTest
 
         private bool UseOpenWrtSerialProtocol()
         {
-            // v5.7.28：SSH 保留 marker 协议；ttyS0 的 OpenWrt 会回显命令并用 > 续行提示符。
+            // SSH 保留 marker 协议；ttyS0 的 OpenWrt 会回显命令并用 > 续行提示符。
             // 串口下 LPS8V2 与 MS48 保留 marker 协议，其余型号通过 OpenWrt shell 执行。
             return _serialPort?.IsOpen == true && SelectedText(ProductModelBox) is not ("LPS8V2" or "MS48");
         }
 
         private async Task SendSerialPacedAsync(string text, CancellationToken cancellationToken)
         {
-            // v5.7.28：较小分包和短延时降低 OpenWrt tty 行缓冲导致的空格漏写风险。
+            // 较小分包和短延时降低 OpenWrt tty 行缓冲导致的空格漏写风险。
             var bytes = Encoding.UTF8.GetBytes(text);
             for (int offset = 0; offset < bytes.Length; offset += 24)
             {
@@ -395,7 +394,7 @@ namespace GatewayProductionTest
             }
         }
 
-        // v5.7.28：中断长探针后等提示符/空闲；不修改探针返回值。
+        // 中断长探针后等提示符/空闲；不修改探针返回值。
         private async Task WaitForPromptAfterInterruptAsync(CommandCapture capture, CancellationToken cancellationToken, int searchFrom = 0)
         {
             var deadline = DateTime.UtcNow + TimeSpan.FromSeconds(4);

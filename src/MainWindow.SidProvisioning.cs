@@ -365,9 +365,9 @@ public partial class MainWindow : Window
         var verifyCommand = "for i in $(seq 1 60); do active=$(systemctl show armbian-firstrun-config.service -p ActiveState --value); sub=$(systemctl show armbian-firstrun-config.service -p SubState --value); result=$(systemctl show armbian-firstrun-config.service -p Result --value); status=$(systemctl show armbian-firstrun-config.service -p ExecMainStatus --value); test \"$active\" = active && test \"$sub\" = exited && test \"$result\" = success && test \"$status\" = 0 && test ! -e /boot/armbian_first_run.txt && break; sleep 2; done; " +
             "echo FIRSTRUN_ACTIVE=$active; echo FIRSTRUN_SUBSTATE=$sub; echo FIRSTRUN_RESULT=$result; echo FIRSTRUN_EXIT_STATUS=$status; " +
             "test \"$active\" = active && test \"$sub\" = exited && test \"$result\" = success && test \"$status\" = 0 && test ! -e /boot/armbian_first_run.txt";
-        var first = await ExecuteShellCommandAsync(verifyCommand, TimeSpan.FromSeconds(135), cancellationToken);
-        WriteProvisionEvidence(log, "验证first-run完成", verifyCommand, first);
-        if (!first.Success)
+        var firstRun = await ExecuteShellCommandAsync(verifyCommand, TimeSpan.FromSeconds(135), cancellationToken);
+        WriteProvisionEvidence(log, "验证first-run完成", verifyCommand, firstRun);
+        if (!firstRun.Success)
         {
             return false;
         }

@@ -502,9 +502,8 @@ namespace GatewayProductionTest
             {
                 Directory.CreateDirectory(LogRootDirectory);
                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(SidConfigPath)!);
-                string log = LogRootDirectory;
                 File.WriteAllText(SidConfigPath, JsonSerializer.Serialize(
-                    new SidConfiguration(server, number, log),
+                    new SidConfiguration(server, number, LogRootDirectory),
                     new JsonSerializerOptions { WriteIndented = true }));
                 NextSidText.Text = number.ToString("D6");
                 if (showMessage)

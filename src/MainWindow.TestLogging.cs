@@ -60,7 +60,7 @@ public partial class MainWindow : Window
             _currentLogPath = Path.Combine(_currentLogDirectory, fileName);
             _testLogWriter = new StreamWriter(_currentLogPath, false, encoding) { AutoFlush = true };
             _testLogWriter.WriteLine("============================================================");
-            _testLogWriter.WriteLine("软件版本   : v0.10.89");
+            _testLogWriter.WriteLine("软件版本   : v" + AppVersion);
             _testLogWriter.WriteLine($"             Veltevio {fileModel} 硬件测试报告");
             _testLogWriter.WriteLine("============================================================");
             _testLogWriter.WriteLine("设备序列号 : " + fileSerial);
@@ -126,7 +126,7 @@ public partial class MainWindow : Window
                     new[] { d.SerialNumber, d.Mac2, d.Mac1, d.GatewayEui, d.LocalKey, result, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") })
             };
             if (File.Exists(path) && !string.Equals(File.ReadLines(path).FirstOrDefault()?.TrimStart('\uFEFF'), header, StringComparison.Ordinal))
-                path = Path.Combine(dir, "production-summary-0.10.89.csv");
+                path = Path.Combine(dir, $"production-summary-{AppVersion}.csv");
             if (!File.Exists(path)) File.AppendAllText(path, header + "\r\n", new UTF8Encoding(true));
             if (result == "PASS" && fields.Any(value => string.IsNullOrWhiteSpace(value) || value == "—"))
                 throw new InvalidOperationException("设备身份字段不完整，拒绝写入 PASS 汇总");
@@ -143,8 +143,8 @@ public partial class MainWindow : Window
         if (_currentDeviceIdentity is null) return false;
         try
         {
-            var base0 = Path.Combine(LogRootDirectory, model, "sn");
-            Directory.CreateDirectory(base0);
+            var snDirectory = Path.Combine(LogRootDirectory, model, "sn");
+            Directory.CreateDirectory(snDirectory);
             var d = _currentDeviceIdentity;
             var fields = model switch
             {
@@ -157,14 +157,14 @@ public partial class MainWindow : Window
             if (fields.Any(value => string.IsNullOrWhiteSpace(value) || value == "—"))
                 throw new InvalidOperationException("设备身份字段不完整，拒绝写入号码汇总 TXT");
             var line = string.Join(',', fields) + ",append at " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            var total = Path.Combine(base0, "sn_mac.txt");
+            var total = Path.Combine(snDirectory, "sn_mac.txt");
             _lastProductionTxtWasNew = AppendLineIfSerialMissingAndVerify(total, d.SerialNumber, line);
             _lastProductionTxtPath = total;
             _lastProductionSerial = d.SerialNumber;
             AppendLog(_lastProductionTxtWasNew
                 ? "累计号码汇总 TXT 已新增并回读确认：" + d.SerialNumber + " -> " + total
                 : "累计号码汇总 TXT 已存在该 SN，未重复写入：" + d.SerialNumber + " -> " + total);
-            var daily = Path.Combine(base0, $"sn_mac-{DateTime.Now:yyyy-MM-dd}.txt");
+            var daily = Path.Combine(snDirectory, $"sn_mac-{DateTime.Now:yyyy-MM-dd}.txt");
             var wasDailyNew = AppendLineIfSerialMissingAndVerify(daily, d.SerialNumber, line);
             _lastProductionDailyTxtPath = daily;
             AppendLog(wasDailyNew

@@ -2,7 +2,7 @@ using System.Text;
 
 namespace GatewayProductionTest;
 
-/// <summary>有界命令输出捕获。串口/ADB 适配器逐块写入，输出中出现哨兵标记时完成。</summary>
+/// <summary>有界命令输出捕获。串口/SSH 读线程逐块写入，输出中出现哨兵标记时完成。</summary>
 public sealed class CommandCapture
 {
     public TaskCompletionSource<string> Completion { get; }
