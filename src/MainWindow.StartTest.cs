@@ -282,7 +282,6 @@ namespace GatewayProductionTest
                     bool passiveStart = _nextDevicePassiveStart;
                     _nextDevicePassiveStart = false;
                     bool ready = await EnsureSerialShellReadyAsync(TimeSpan.FromMinutes(3), _testCancellation.Token, model, passiveStart);
-                    StartButton.IsEnabled = false;
                     if (!ready)
                     {
                         // 把诊断信息存盘后再报错，便于排查真实失败原因
