@@ -60,7 +60,7 @@ public sealed class TerminalStream
                 case '\t':
                 case '\v':
                 case '\f':
-                    if (!char.IsControl(ch)) Put(ch);
+                    if (ch == '\t') Put(ch);
                     break;
                 case (char)27:
                     _inEscape = true;
