@@ -39,7 +39,7 @@ public sealed class ShellTestStep : ITestStep
                 await RunCleanupAsync(context, cancellationToken);
                 return new TestStepResult(true, _successBasis, Fields: _fieldsExtractor?.Invoke(output));
             }
-            lastError = result.Error ?? (result.Success ? "未匹配到预期输出" : "命令执行失败");
+            lastError = result.Error ?? (_expectedOutput is not null ? "未匹配到预期输出" : "命令执行失败");
             context.Log($"{Name} 第 {attempt}/{_retryCount} 次未通过：{lastError}");
             if (attempt < _retryCount) await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
         }
