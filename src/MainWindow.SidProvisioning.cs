@@ -23,16 +23,16 @@ public partial class MainWindow : Window
         ProvisionButton.IsEnabled = false;
         StartButton.IsEnabled = false;
         var provisionDirectory = Path.Combine(LogRootDirectory, "Provisioning", DateTime.Now.ToString("yyyy-MM-dd"));
-        Directory.CreateDirectory(provisionDirectory);
         var provisionLogPath = Path.Combine(
             provisionDirectory,
             $"{number:D6}_{DateTime.Now:HHmmss}_provision.txt");
-        await using var provisionLog = new StreamWriter(provisionLogPath, append: false, new UTF8Encoding(true))
-        {
-            AutoFlush = true
-        };
         try
         {
+            Directory.CreateDirectory(provisionDirectory);
+            await using var provisionLog = new StreamWriter(provisionLogPath, append: false, new UTF8Encoding(true))
+            {
+                AutoFlush = true
+            };
             var url = $"{server}/{number:D6}.id";
             AppendLog("下载 ID：" + url);
             var content = await SidHttpClient.GetByteArrayAsync(url, cancellationToken);
