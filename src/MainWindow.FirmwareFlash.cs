@@ -47,9 +47,19 @@ namespace GatewayProductionTest;
             }
 
             var logDir = Path.Combine(LogRootDirectory, model, "软件烧录", DateTime.Now.ToString("yyyy-MM-dd"));
-            Directory.CreateDirectory(logDir);
             var logPath = Path.Combine(logDir, $"firmware-flash-{DateTime.Now:HHmmss}.txt");
-            await using var log = new StreamWriter(logPath, false, new UTF8Encoding(true)) { AutoFlush = true };
+            StreamWriter log;
+            try
+            {
+                Directory.CreateDirectory(logDir);
+                log = new StreamWriter(logPath, false, new UTF8Encoding(true)) { AutoFlush = true };
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "无法创建烧录日志：\n" + ex.Message, "日志保存失败", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return false;
+            }
+            await using var logScope = log;
             var rawTranscript = new StringBuilder();
             void Trace(string message)
             {

@@ -289,12 +289,19 @@ namespace GatewayProductionTest
                         lock (_captureSync) { diagnostic = _recentRawSerial.ToString(); }
                         if (!string.IsNullOrWhiteSpace(diagnostic))
                         {
-                            string diagDir = System.IO.Path.Combine(LogRootDirectory, model, "serial-debug",
-                                DateTime.Now.ToString("yyyy-MM-dd"));
-                            System.IO.Directory.CreateDirectory(diagDir);
-                            string diagPath = System.IO.Path.Combine(diagDir, $"ready-fail-{DateTime.Now:HHmmss}.txt");
-                            System.IO.File.WriteAllText(diagPath, diagnostic, new UTF8Encoding(false));
-                            AppendLog("串口就绪失败诊断已保存：" + diagPath);
+                            try
+                            {
+                                string diagDir = System.IO.Path.Combine(LogRootDirectory, model, "serial-debug",
+                                    DateTime.Now.ToString("yyyy-MM-dd"));
+                                System.IO.Directory.CreateDirectory(diagDir);
+                                string diagPath = System.IO.Path.Combine(diagDir, $"ready-fail-{DateTime.Now:HHmmss}.txt");
+                                System.IO.File.WriteAllText(diagPath, diagnostic, new UTF8Encoding(false));
+                                AppendLog("串口就绪失败诊断已保存：" + diagPath);
+                            }
+                            catch (Exception exception)
+                            {
+                                AppendLog("串口就绪失败诊断保存失败：" + exception.Message);
+                            }
                         }
                         ResetResult("未就绪", "设备未完成启动或登录失败", "!", "#D97706", "#FFFBEB");
                         MessageBox.Show(this,
