@@ -236,7 +236,7 @@ namespace GatewayProductionTest
                     int exitCode = doneMatch.Success ? int.Parse(doneMatch.Groups["code"].Value) : -1;
                     string cleanOutput = CleanCapturedOutput(completedLater, beginMarker, marker);
                     bool success = doneMatch.Success && exitCode == 0 &&
-                                   completedLater.Contains(expectedText, StringComparison.OrdinalIgnoreCase);
+                                   cleanOutput.Contains(expectedText, StringComparison.OrdinalIgnoreCase);
                     return new ShellCommandResult(
                         success,
                         exitCode,
