@@ -273,9 +273,9 @@ namespace GatewayProductionTest
                 return false;
             }
 
-            // Wait at most another 90 seconds for the board services before
+            // Wait at most another timeout for the board services before
             // rejecting the device.
-            var serviceDeadline = DateTime.UtcNow + TimeSpan.FromSeconds(90);
+            var serviceDeadline = DateTime.UtcNow + timeout;
             var attempt = 0;
             while (DateTime.UtcNow < serviceDeadline)
             {
@@ -292,7 +292,7 @@ namespace GatewayProductionTest
                 await Task.Delay(TimeSpan.FromSeconds(3), cancellationToken);
             }
 
-            AppendLog("OpenWrt 已达到70秒，但 fwd 或 radio0 在额外90秒内仍未就绪，未开始硬件测试");
+            AppendLog($"OpenWrt 已达到70秒，但 fwd 或 radio0 在额外{timeout.TotalSeconds:F0}秒内仍未就绪，未开始硬件测试");
             return false;
         }
 
